@@ -2,14 +2,9 @@ using System;
 using System.Xaml;
 using System.Threading;
 using System.Windows;
-using TuningLibrary.BL.Identity;
 using TuningLibrary.BL.Entities.Product;
-using TuningLibrary.BL.Entities.MapFile;
 using System.Windows.Controls;
-using TuningLibrary.Models.Dictionaries;
 using System.Net.Http;
-using TuningLibrary.Models.API;
-using TuningLibrary.BL.Entities.Device;
 using System.IO.Ports;
 using System.Windows.Threading;
 using System.ComponentModel;
@@ -17,23 +12,8 @@ using Newtonsoft.Json;
 using System.Media;
 using System.Windows.Forms;
 using TuningLibrary.BL.Entities.ComboBoxBindItem;
-using MapInterpreter.Connectivity.Connections;
-using MapInterpreter.Connectivity;
 using Infragistics.Controls.Interactions;
-using MapInterpreter.Mapping;
-using Xceed.Document.NET;
-using Xceed.Words.NET;
-using TuningLibrary.BL.PortalProcesses;
-using DeviceManager.WPF.Dictionaries;
-using Hardware.Info;
 using System.Windows.Interop;
-using DeviceManager.WPF.Helpers;
-using DeviceManager.WPF.Windows;
-using DeviceManager.WPF.Entities.Items;
-using TuningLibrary.Models.Constatics;
-using Device_Controller.Logic;
-using Device_Controller.Logic.Entities;
-using Device_Controller.Logic.Services;
 
 namespace DeviceManager.WPF
 {

@@ -1,5 +1,3 @@
-using Infragistics.Windows.DataPresenter;
-using DeviceManager.WPF.DataHolder;
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -14,22 +12,13 @@ using System.Diagnostics;
 using Screen = System.Windows.Forms.Screen;
 using Newtonsoft.Json;
 using System.Dynamic;
-using Infragistics.Windows.Editors;
-using TuningLibrary.BL.Entities.Shared;
-using TuningLibrary.BL.Entities.Device;
 using TuningLibrary.BL.Entities.Command;
-using System.Data;
 using System.Diagnostics.Eventing.Reader;
-using Infragistics.Windows.Helpers;
 using TuningLibrary.BL.Methods;
 using TuningLibrary.BL.Enum.Shared;
 using TuningLibrary.BL.Enum.Device;
-using TuningLibrary.BL.Entities.Session;
 using TuningLibrary.BL.Entities.Security;
-using TuningLibrary.BL.Factories.Device.PropertyChange;
 using TuningLibrary.BL.Factories.Tuning;
-using TuningLibrary.BL.Factories.TuningPortal;
-using TuningLibrary.BL.Methods.FunctionMethods;
 
 namespace DeviceManager.WPF
 {

@@ -23,7 +23,6 @@ using DeviceManager.WPF;
 using DeviceManager.WPF.Entities.SetupTable;
 using DeviceManager.WPF.Methods;
 using DeviceManager.WPF.ViewModel;
-using DeviceManager.WPF.ViewModel.DeviceViewModel;
 using TuningLibrary.BL.Factories.Tuning;
 
 namespace DeviceManager.WPF
@@ -611,7 +610,7 @@ namespace DeviceManager.WPF
                                         // Commands and realtime processing run only while the
                                         // tester tab is visible. Otherwise the read data is
                                         // dropped and PollCounter is not refilled.
-                                        if (testerTabPage.Visibility == Visibility.Visible)
+                                        if (this.Dispatcher.Invoke(() => testerTabPage.Visibility) == Visibility.Visible)
                                         {
                                             PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", TypeCode.Int32));
 
@@ -783,10 +782,11 @@ namespace DeviceManager.WPF
                 ProductInfo = newProductInfo;
                 DeviceConnectionLive = true;
                 PollCounter = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", TypeCode.Int32));
-                List<HardwareReleaseType> hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(this.ApplicationBranding.CustomerCode);
+                this.ApplicationBranding.hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(this.ApplicationBranding.CustomerCode);
 
                 this.Dispatcher.Invoke(() =>
                 {
+                    processResultsForDeviceFound(newProductInfo, showOnlyDeviceInfo);
                 });
             }
             catch (Exception ex)
@@ -918,7 +918,7 @@ namespace DeviceManager.WPF
                 if (setupData != null && setupData.Length > 0)
                 {
                     // reset / refresh the hardwareReleaseTypeList
-                    List<HardwareReleaseType> hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(this.ApplicationBranding.CustomerCode);
+                    this.ApplicationBranding.hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(this.ApplicationBranding.CustomerCode);
 
                     #region map_is_offline
                     if (isMapOpenedOffline)

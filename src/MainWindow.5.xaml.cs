@@ -1,9 +1,4 @@
 using DeviceManager.WPF.Controls.Batch;
-using DeviceManager.WPF.Controls.Firmware;
-using DeviceManager.WPF.Controls.Pin;
-using DeviceManager.WPF.Controls.ProductInfo;
-using DeviceManager.WPF.Controls.Security;
-using DeviceManager.WPF.Controls.ServiceBulk;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

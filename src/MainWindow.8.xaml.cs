@@ -17,18 +17,14 @@ using TuningLibrary.BL.Factories.ConnectionFactory;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Methods;
 using System.Reflection;
-using TuningLibrary.BL.Factories.LibraryFactory;
-using TuningLibrary.BL.Entities.HardwareDevice;
 using System.Windows.Markup;
 using System.IO;
 using System.ComponentModel;
 using System.Windows.Interop;
 using WpfAnimatedGif;
-using TuningLibrary.BL.Enum.Layout;
 using System.Threading;
 using TuningLibrary.BL.Entities;
 using DeviceManager.WPF.Controls;
-using TuningLibrary.BL.Entities.Layout;
 
 namespace DeviceManager.WPF
 {

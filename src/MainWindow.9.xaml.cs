@@ -10,7 +10,6 @@ using System.Net;
 using System.ComponentModel;
 using System.Windows.Threading;
 using Microsoft.VisualBasic.Devices;
-using Xceed.Wpf.Toolkit;
 using DeviceManager.WPF.ViewModel;
 
 using System.Windows.Media.Imaging;
@@ -18,10 +17,8 @@ using TuningLibrary.BL.Entities.Branding;
 using System.Windows.Shapes;
 using System.Threading;
 using static TuningLibrary.BL.FirmwareTalvaTra.Common;
-using static TuningLibrary.BL.FirmwareTalvaTra._4115;
 using Path = System.IO.Path;
 using System.Diagnostics;
-using TuningLibrary.BL.Entities.RemoteProductFirmwareSetting;
 
 namespace DeviceManager.WPF
 {
