@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace DeviceManager.WPF
+{
+    /// <summary>
+    /// The application; opens MainWindow (StartupUri).
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
