@@ -126,17 +126,8 @@ namespace TuningLibrary.BL.Methods
         /// </summary>
         private static string PostPortalJson(string url, string apiKey, string authKey, object body)
         {
-            HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
+            HttpWebRequest request = CreatePortalRequest(url, apiKey, authKey, "POST");
             request.ContentType = "application/json";
-            request.Headers.Add("apikey", apiKey);
-            request.Headers.Add(HttpRequestHeader.Authorization, "Basic " + authKey);
-            request.Method = "POST";
-
-            int timeout;
-            if (int.TryParse(ConfigurationMethods.RetrieveSettings("PortalConnectionTimeout", TypeCode.Int32), out timeout) && timeout > 0)
-            {
-                request.Timeout = timeout;
-            }
 
             using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
             {
@@ -147,6 +138,24 @@ namespace TuningLibrary.BL.Methods
             {
                 return reader.ReadToEnd();
             }
+        }
+
+        /// <summary>
+        /// A request with the portal's key headers and the PortalConnectionTimeout setting.
+        /// </summary>
+        private static HttpWebRequest CreatePortalRequest(string url, string apiKey, string authKey, string method)
+        {
+            HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
+            request.Headers.Add("apikey", apiKey ?? "");
+            request.Headers.Add(HttpRequestHeader.Authorization, "Basic " + authKey);
+            request.Method = method;
+
+            int timeout;
+            if (int.TryParse(ConfigurationMethods.RetrieveSettings("PortalConnectionTimeout", TypeCode.Int32), out timeout) && timeout > 0)
+            {
+                request.Timeout = timeout;
+            }
+            return request;
         }
 
         /// <summary>

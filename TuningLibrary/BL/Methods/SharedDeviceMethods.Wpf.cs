@@ -146,15 +146,7 @@ namespace TuningLibrary.BL.Methods
         {
             try
             {
-                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
-                request.Headers.Add("apikey", apiKey ?? "");
-                request.Headers.Add(HttpRequestHeader.Authorization, "Basic " + authKey);
-                request.Method = "GET";
-                int timeout;
-                if (int.TryParse(ConfigurationMethods.RetrieveSettings("PortalConnectionTimeout", TypeCode.Int32), out timeout) && timeout > 0)
-                {
-                    request.Timeout = timeout;
-                }
+                HttpWebRequest request = CreatePortalRequest(url, apiKey, authKey, "GET");
 
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
