@@ -79,7 +79,7 @@ namespace DeviceStandIn
         private readonly byte[] setup = new byte[SetupSize];
         private readonly List<int[]> limits;
         private readonly Dictionary<byte, byte> cloneValues = new Dictionary<byte, byte>();
-        private bool unreadLimits;
+        private bool limitsRead;
         private int tick;
         private bool bootMode;
         private MemoryStream firmware;
@@ -116,7 +116,6 @@ namespace DeviceStandIn
             UpdateChecksum();
 
             limits = settings.Limits;
-            unreadLimits = limits.Count > 0;
         }
 
         /// <summary>
@@ -146,7 +145,7 @@ namespace DeviceStandIn
         }
 
         /// <summary>
-        /// Readings that move on each read; byte 9 is 250 while limits are unread.
+        /// Readings that move on each read; byte 9 is 250 once the limit table has been read.
         /// </summary>
         private byte[] RealTimeTable(int size)
         {
@@ -161,7 +160,7 @@ namespace DeviceStandIn
             data[6] = 25;
             data[7] = (byte)(tick % 100);
             data[8] = (byte)(125 + tick % 5);
-            data[9] = unreadLimits ? (byte)250 : (byte)12;
+            data[9] = limitsRead ? (byte)250 : (byte)12;
             data[10] = 30;
             data[11] = (byte)(tick % 2);
             data[12] = (byte)((tick + 1) % 2);
@@ -175,7 +174,7 @@ namespace DeviceStandIn
 
         private byte[] LimitTable()
         {
-            unreadLimits = false;
+            limitsRead = true;
             List<byte> data = new List<byte>();
             foreach (int[] limit in limits)
             {

@@ -244,7 +244,7 @@ namespace TuningLibrary.Tests
         }
 
         [Fact]
-        public void RealTimeTablesFlagUnreadLimitsUntilTheLimitTableIsRead()
+        public void RealTimeTablesFlagTheLimitTableOnceItIsRead()
         {
             ConnectionFactory connectionFactory = new ConnectionFactory(link.PortName);
             try
@@ -254,12 +254,12 @@ namespace TuningLibrary.Tests
                 Assert.Equal(15, first.Length);
                 Assert.Equal(17, second.Length);
                 Assert.NotEqual(first[0], second[0]);
-                Assert.Equal(250, second[9]);
+                Assert.NotEqual(250, second[9]);
 
                 byte[] limits = connectionFactory.ReadLimitTable();
                 Assert.Equal(0, limits.Length % 3);
                 Assert.Equal(new byte[] { 250, 250, 250 }, limits.Skip(limits.Length - 3));
-                Assert.NotEqual(250, connectionFactory.ReadRealTimeTable(15)[9]);
+                Assert.Equal(250, connectionFactory.ReadRealTimeTable(15)[9]);
             }
             finally
             {
