@@ -589,7 +589,7 @@ namespace DeviceManager.WPF
                         else
                         {
                             // Show group dispatcher screen
-                            dispatchWindow.Show();
+                            dispatchWindow?.Show();
 
                             MessageBox.Show(Application.Current.MainWindow, "The was not dispathed successfully. Please try again! Reason: " + resultData.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         }

@@ -80,6 +80,11 @@ namespace TuningLibrary.BL.SharedControls.FirmwareSelection
             }
         }
 
+        private void cancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
         private void Window_Closed(object sender, EventArgs e)
         {
             if (!selected)

@@ -68,6 +68,11 @@ namespace TuningLibrary.BL.SharedControls.StartupMapsSelection
                 TuningFactory.LogError(ex.ToString());
             }
         }
+
+        private void cancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
         #endregion
     }
 }
