@@ -90,8 +90,7 @@ namespace TuningLibrary.BL.Methods
                 }
 
                 string folderURL = ConfigurationMethods.RetrieveSettings("PortalURL", TypeCode.String).TrimEnd('/') + "/Portal/brand/" + tunerName + "/";
-                List<string> files = ListDirectoryFolders(folderURL, false);
-                string download = files == null ? null : files
+                string download = ListDirectoryFolders(folderURL, false)
                     .Where(f => f.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && (f == prefix + ".zip" || f.StartsWith(prefix + ".", StringComparison.Ordinal)))
                     .OrderBy(f => f, StringComparer.Ordinal)
                     .LastOrDefault();
