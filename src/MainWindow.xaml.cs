@@ -372,6 +372,18 @@ namespace DeviceManager.WPF
         {
             try
             {
+                // a failed or cancelled download leaves no usable file: stop here and resume polling
+                if (ec.Error != null || ec.Cancelled)
+                {
+                    Dispatcher.Invoke(() =>
+                    {
+                        loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
+                        System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The firmware file was not downloaded. Please try again!", "Download Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    });
+                    PauseDeviceConnectionThread = false;
+                    return;
+                }
+
                 Dispatcher.Invoke(() =>
                 {
                     statusLabel.Content = "Uploading firmware...";
@@ -556,7 +568,10 @@ namespace DeviceManager.WPF
                     else
                     {
                         PauseDeviceConnectionThread = false;
-                        System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Device did not return 248. Process stopped!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Device did not return 248. Process stopped!", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        });
                     }
                 }
                 else
@@ -566,7 +581,10 @@ namespace DeviceManager.WPF
                         loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
                     });
                     StartConnectionAgain();
-                    System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The efm8load.exe file is missing. Please contact support or try again!", "Missing file", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The efm8load.exe file is missing. Please contact support or try again!", "Missing file", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    });
                 }
             }
             catch (Exception ex)
@@ -610,7 +628,7 @@ namespace DeviceManager.WPF
             try
             {
                 // ensure the connection loop is closed, then cancel the socket below
-                if (ConnectionThread == null)
+                if (ConnectionThread != null && ConnectionThread.IsAlive)
                 {
                     BreakOutOfConnectionLoop = true;
                     PauseDeviceConnectionThread = false;
