@@ -85,6 +85,7 @@ namespace DeviceManager.WPF
                         else
                             System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device was not recovered successfully. Please try again", "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
                     });
+                    PauseDeviceConnectionThread = false;
                     return;
                 }
                 else
@@ -162,12 +163,12 @@ namespace DeviceManager.WPF
                                 }
                                 else
                                 {
+                                    // Product info is still re-read from the device when the
+                                    // setup table came back empty.
+                                    ProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(connectionFactory));
                                     this.Dispatcher.Invoke(() =>
                                     {
                                         System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device setup data was not read after the operation. Please reconnect your device!", "Warning", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
-                                        // Product info is still re-read from the device when the
-                                        // setup table came back empty.
-                                        ProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(connectionFactory));
                                         ProcessProductDetails(ProductInfo);
                                         LoadConnectedDeviceDetails(deviceNewSetupData);
                                         SetScreenAccess();
@@ -196,6 +197,7 @@ namespace DeviceManager.WPF
                                 System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The device recovery failed due to no upgrade initiation code returned. Please try again.", "Failure", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
                             ProcessProductDetails(ProductInfo);
                         });
+                        PauseDeviceConnectionThread = false;
                         return;
                     }
                 }

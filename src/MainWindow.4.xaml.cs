@@ -259,6 +259,8 @@ namespace DeviceManager.WPF
                                                         BreakOutOfConnectionLoop = true;
                                                         SetConnectionImage("disconnected");
                                                     });
+                                                    // The port is not kept for this device, so it is released here.
+                                                    conFactory.Disconnect();
                                                     continue;
                                                 }
                                                 else
@@ -270,6 +272,8 @@ namespace DeviceManager.WPF
                                                         BreakOutOfConnectionLoop = true;
                                                         SetConnectionImage("disconnected");
                                                     });
+                                                    // The port is not kept for this device, so it is released here.
+                                                    conFactory.Disconnect();
                                                     continue;
                                                 }
                                             }
@@ -944,7 +948,7 @@ namespace DeviceManager.WPF
                 }
                 else
                 {
-                    MessageBox.Show(Application.Current.MainWindow, "An error occured loading the new data to the PC. Please reconnect the device and try again.", "Error", MessageBoxButton.YesNoCancel, MessageBoxImage.Error);
+                    MessageBox.Show(Application.Current.MainWindow, "An error occured loading the new data to the PC. Please reconnect the device and try again.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (Exception ex)
@@ -954,9 +958,9 @@ namespace DeviceManager.WPF
 
             #region cleanup
             // resume the connection thread
-            DeviceConnectionLive = true;
+            DeviceConnectionLive = connectionFactory != null;
             // Runs after the try and catch, so the connection thread resumes whether the upload
-            // succeeded, failed or threw. DeviceConnectionLive is set true in every case.
+            // succeeded, failed or threw. DeviceConnectionLive is true while a device is connected.
             PauseDeviceConnectionThread = false;
             #endregion
         }
@@ -1048,6 +1052,10 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 PauseDeviceConnectionThread = false;
+                Dispatcher.Invoke(() =>
+                {
+                    statusLabel.Content = "Save was not successful. Please try again.";
+                });
                 TuningFactory.LogError(ex.ToString());
             }
         }
