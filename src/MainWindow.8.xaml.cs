@@ -41,8 +41,8 @@ namespace DeviceManager.WPF
             // LoadCompleted is set back to true at the end on every path, since the catch below
             // does not rethrow.
             LoadCompleted = false;
-            // Polling stays paused while the dialog is open. Cancelling resumes it below; after a
-            // file is accepted and written, FlashMaphWrite resumes it.
+            // Polling stays paused while the dialog is open. Cancelling or a rejected file resumes
+            // it; after a file is accepted and written, FlashMaphWrite resumes it.
             PauseDeviceConnectionThread = true;
             try
             {
@@ -72,6 +72,7 @@ namespace DeviceManager.WPF
                     else
                     {
                         MessageBox.Show(Application.Current.MainWindow, "Invalid file selected file. Please try again.", "Invalid File", MessageBoxButton.OK, MessageBoxImage.Error);
+                        PauseDeviceConnectionThread = false;
                     }
                 }
                 else
@@ -118,6 +119,7 @@ namespace DeviceManager.WPF
                 if (SetupTableData.Length < 2047)
                 {
                     MessageBox.Show(Application.Current.MainWindow, "The map file is not compatible with the device manager! Please try another file.", "Not compatible", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    PauseDeviceConnectionThread = false;
                     return;
                 }
 
@@ -179,6 +181,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 activatorMapLoaded = false;
+                PauseDeviceConnectionThread = false;
                 MessageBox.Show(Application.Current.MainWindow, "An error occured reading and processing the selected map file.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 TuningFactory.LogError(ex.ToString());
             }
@@ -260,10 +263,15 @@ namespace DeviceManager.WPF
             {
                 activatorMapLoaded = false;
                 TuningFactory.LogError(ex.ToString());
+                this.Dispatcher.Invoke(() =>
+                {
+                    MessageBox.Show(Application.Current.MainWindow, "The save operation was not successful. Please try again!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    statusLabel.Content = "Save was not successful. Please try again.";
+                });
             }
             // These two lines run after success, failure or an exception, so connection polling
             // resumes after every write attempt.
-            DeviceConnectionLive = true;
+            DeviceConnectionLive = connectionFactory != null;
             PauseDeviceConnectionThread = false;
         }
 
@@ -461,13 +469,13 @@ namespace DeviceManager.WPF
                         case (int)TableLimitType.DwellUpSwitchLimit:
                             if (minValue == 0 && maxValue == 0)
                             {
-                                downSwitchDigitalPanel.Visibility = Visibility.Hidden;
+                                upSwitchDigitalPanel.Visibility = Visibility.Hidden;
                             }
                             break;
                         case (int)TableLimitType.DwellDownSwitchLimit:
                             if (minValue == 0 && maxValue == 0)
                             {
-                                upSwitchDigitalPanel.Visibility = Visibility.Hidden;
+                                downSwitchDigitalPanel.Visibility = Visibility.Hidden;
                             }
                             break;
                         case (int)TableLimitType.PedalPositionLimit:

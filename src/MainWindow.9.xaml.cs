@@ -276,10 +276,10 @@ namespace DeviceManager.WPF
 
                     // Only these four firmware programs have their limits table read and retried.
                     // Any other program goes straight to the setup table.
-                    if ((ProductInfo.FirmwareProgramNo == (int)FirmwarePrograms.TALVATRA_ECU_v3) ||
+                    if (ProductInfo != null && ((ProductInfo.FirmwareProgramNo == (int)FirmwarePrograms.TALVATRA_ECU_v3) ||
                         (ProductInfo.FirmwareProgramNo == (int)FirmwarePrograms.TALVATRA_ECU) ||
                         (ProductInfo.FirmwareProgramNo == (int)FirmwarePrograms.TALVATRA_TCU_v3_5) ||
-                        (ProductInfo.FirmwareProgramNo == (int)FirmwarePrograms.TALVATRA_TCU))
+                        (ProductInfo.FirmwareProgramNo == (int)FirmwarePrograms.TALVATRA_TCU)))
                     {
 
                         bool readSuccess = true;
@@ -296,7 +296,7 @@ namespace DeviceManager.WPF
                             {
                                 readSuccess = false;
 
-                                if (deviceControllerPanel.IsVisible)
+                                if (this.Dispatcher.Invoke(() => deviceControllerPanel.IsVisible))
                                 {
                                     //If the limits table has not being read 3 times the break out
                                     if (tryAttempt >= 3)
@@ -305,7 +305,10 @@ namespace DeviceManager.WPF
                                         // this worker thread until the user dismisses it.
                                         BreakOutOfConnectionLoop = true;
                                         Thread.Sleep(250);
-                                        System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                                        this.Dispatcher.Invoke(new Action(() =>
+                                        {
+                                            System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                                        }));
                                         return;
                                     }
 
@@ -957,6 +960,16 @@ namespace DeviceManager.WPF
                 {
                     loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
                 }));
+
+                // A failed or cancelled download leaves no usable file to open.
+                if (ec.Error != null || ec.Cancelled)
+                {
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The startup map file was not downloaded. Please try again!", "Download Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                    }));
+                    return;
+                }
 
                 // The file is opened from the same StartupMaps folder and name the download was
                 // written to.
