@@ -324,7 +324,8 @@ namespace DeviceManager.WPF
 
                             if (dirFiles != null && dirFiles.Count > 0)
                             {
-                                string downloadMatch = dirFiles.LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
+                                // the highest change set comes last: a longer number is a higher one
+                                string downloadMatch = dirFiles.OrderBy(s => s.Length).ThenBy(s => s, StringComparer.Ordinal).LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
                                 if (downloadMatch != null && downloadMatch.Trim() != "")
                                 {
                                     string compareMatch = downloadMatch.Replace(".zip", "").Replace(ApplicationBranding.TunerName + " Device Manager V", "").Replace(ReleaseVersion, "").Replace(".", "");
@@ -422,6 +423,11 @@ namespace DeviceManager.WPF
                         return;
                     }
 
+                    // the firmware file type comes from the product info, which is not read yet
+                    if (ProductInfo == null)
+                    {
+                        return;
+                    }
 
                     string firmwareExtention = "";
                     switch (ProductInfo.CalculatedHardwareReleaseID)

@@ -283,12 +283,10 @@ namespace DeviceManager.WPF
                                 {
                                     if (this.ProductInfo != null)
                                     {
-                                        // Each serial part is turned into its decimal text and
-                                        // joined in the order 3, 2, 1, 0. For example, parts 3=1,
-                                        // 2=0, 1=25, 0=7 give "10257". Both sides must be built in
-                                        // this same order.
-                                        if ((newProductInfo.DeviceSerialNumber3.ToString() + newProductInfo.DeviceSerialNumber2.ToString() + newProductInfo.DeviceSerialNumber1.ToString() + newProductInfo.DeviceSerialNumber0.ToString())
-                                            == (this.ProductInfo.DeviceSerialNumber3.ToString() + this.ProductInfo.DeviceSerialNumber2.ToString() + this.ProductInfo.DeviceSerialNumber1.ToString() + this.ProductInfo.DeviceSerialNumber0.ToString()))
+                                        // The serial parts 3, 2, 1, 0 are compared as three digits
+                                        // each, so parts 1,12 and 11,2 are not taken for the same
+                                        // serial.
+                                        if (newProductInfo.CalculatedSerialNo == this.ProductInfo.CalculatedSerialNo)
                                         {//The serial numbers match.
                                             // Same serial but a different software version forces
                                             // a reload, because calibration data may have changed.

@@ -372,8 +372,8 @@ namespace DeviceManager.WPF
                         webClient.Headers.Add("apikey", appAPIKey);
                         webClient.Headers.Add(HttpRequestHeader.Authorization, "Basic " + appAuthKey);
                         // The member ID is the last path segment of the URL. Any exception below,
-                        // such as a network error or bad JSON, only clears SessionManGroupData.
-                        // The label and the button are left as they were.
+                        // such as a network error or bad JSON, clears SessionManGroupData and
+                        // shows "Not detected".
                         var json = webClient.DownloadString(new Uri(ApplicationBranding.PortalURL + "/softwarecontroller/listManufacturerDispatchGroupDetails/" + this.SessionMember.MemberID.ToString()));
                         if (json != null && json.ToString().Trim() != "")
                         {
@@ -418,6 +418,7 @@ namespace DeviceManager.WPF
             }
             catch
             {
+                dispatchGroupInfoLabel.Content = "Not detected";
                 this.SessionManGroupData = null;
             }
         }
@@ -526,6 +527,12 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
+                this.Dispatcher.Invoke(() =>
+                {
+                    loadingPleaseWaitPanel.Visibility = System.Windows.Visibility.Collapsed;
+                    MessageBox.Show(Application.Current.MainWindow, "An error occured dispatching the group.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                });
+
                 // Log Error
                 TuningFactory.LogError(ex.ToString());
             }

@@ -78,10 +78,11 @@ namespace TuningLibrary.BL.Methods
                 string prefix = tunerName + " Device Manager V" + version;
                 string directory = AppDomain.CurrentDomain.BaseDirectory;
 
-                // "V1.2" names V1.2.exe and V1.2.30.exe, not V1.21.exe.
+                // "V1.2" names V1.2.exe and V1.2.30.exe, not V1.21.exe. The highest change set
+                // comes last (a longer number is a higher one: V1.2.100 after V1.2.99).
                 string installed = Directory.GetFiles(directory, prefix + "*.exe")
                     .Where(f => Path.GetFileNameWithoutExtension(f) == prefix || Path.GetFileNameWithoutExtension(f).StartsWith(prefix + ".", StringComparison.Ordinal))
-                    .OrderBy(f => f, StringComparer.Ordinal)
+                    .OrderBy(f => f.Length).ThenBy(f => f, StringComparer.Ordinal)
                     .LastOrDefault();
                 if (installed != null)
                 {
@@ -92,7 +93,7 @@ namespace TuningLibrary.BL.Methods
                 string folderURL = ConfigurationMethods.RetrieveSettings("PortalURL", TypeCode.String).TrimEnd('/') + "/Portal/brand/" + tunerName + "/";
                 string download = ListDirectoryFolders(folderURL, false)
                     .Where(f => f.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && (f == prefix + ".zip" || f.StartsWith(prefix + ".", StringComparison.Ordinal)))
-                    .OrderBy(f => f, StringComparer.Ordinal)
+                    .OrderBy(f => f.Length).ThenBy(f => f, StringComparer.Ordinal)
                     .LastOrDefault();
                 if (download == null)
                 {
