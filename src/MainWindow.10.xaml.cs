@@ -418,16 +418,12 @@ namespace DeviceManager.WPF
 
                 if (DeviceConnectionLive && deviceControllerPanel.Visibility == System.Windows.Visibility.Visible && realKey == System.Windows.Input.Key.F9 && Keyboard.Modifiers == ModifierKeys.Shift)
                 {
-                    if (ConnectedDeviceDetails != null && ProductInfo != null && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 0)
+                    // the firmware file type comes from the product info, so nothing is done before it is read
+                    if (ProductInfo == null || (ConnectedDeviceDetails != null && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 0))
                     {
                         return;
                     }
 
-                    // the firmware file type comes from the product info, which is not read yet
-                    if (ProductInfo == null)
-                    {
-                        return;
-                    }
 
                     string firmwareExtention = "";
                     switch (ProductInfo.CalculatedHardwareReleaseID)
