@@ -205,19 +205,19 @@ namespace DeviceManager.WPF
 					loadingPleaseWaitPanel.Visibility = Visibility.Visible;
 				});
 
-				var productInfoBackgroundWorker = new BackgroundWorker
+				var addDeviceWorker = new BackgroundWorker
 				{
 					WorkerReportsProgress = true
 				};
 
-				productInfoBackgroundWorker.DoWork += delegate
+				addDeviceWorker.DoWork += delegate
 				{
 					PerformAddDeviceTask();
 				};
 
-				productInfoBackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
+				addDeviceWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
 
-				productInfoBackgroundWorker.RunWorkerAsync();
+				addDeviceWorker.RunWorkerAsync();
 			}
 			catch (Exception ex)
 			{
@@ -279,9 +279,9 @@ namespace DeviceManager.WPF
 				{
 					using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
 					{
-						var clasResult = JsonConvert.DeserializeObject<ResponseDTO>(streamReader.ReadToEnd());
+						var addDeviceResponse = JsonConvert.DeserializeObject<ResponseDTO>(streamReader.ReadToEnd());
 
-						if (clasResult.Success)
+						if (addDeviceResponse.Success)
 						{
 							// After the portal accepts the device, product info is read back from
 							// the device before the portal details are fetched.
@@ -308,7 +308,7 @@ namespace DeviceManager.WPF
 						{
 							this.Dispatcher.Invoke(() =>
 							{
-								MessageBox.Show(Application.Current.MainWindow, clasResult.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+								MessageBox.Show(Application.Current.MainWindow, addDeviceResponse.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 							});
 						}
 					}
@@ -413,19 +413,19 @@ namespace DeviceManager.WPF
 					loadingPleaseWaitPanel.Visibility = Visibility.Visible;
 				});
 
-				var productInfoBackgroundWorker = new BackgroundWorker
+				var dispatchWorker = new BackgroundWorker
 				{
 					WorkerReportsProgress = true
 				};
 
-				productInfoBackgroundWorker.DoWork += delegate
+				dispatchWorker.DoWork += delegate
 				{
 					PerformDispatchToTalvaTraTask();
 				};
 
-				productInfoBackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
+				dispatchWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
 
-				productInfoBackgroundWorker.RunWorkerAsync();
+				dispatchWorker.RunWorkerAsync();
 			}
 			catch (Exception ex)
 			{

@@ -105,33 +105,33 @@ namespace DeviceManager.WPF
                         var tempMemberID = 1;
                         if (SessionMember != null)
                             tempMemberID = SessionMember.MemberID;
-                        dynamic objSettings3 = new System.Dynamic.ExpandoObject();
-                        objSettings3.DeviceID = ConnectedDeviceDetails.DeviceID;
-                        objSettings3.MemberID = tempMemberID;
+                        dynamic classifyDeviceData = new System.Dynamic.ExpandoObject();
+                        classifyDeviceData.DeviceID = ConnectedDeviceDetails.DeviceID;
+                        classifyDeviceData.MemberID = tempMemberID;
                         // ChangeSetNo and DevelopmentNo are joined with no separator. For example,
                         // version "2.1", change set 45 and development 3 give "… Device Manager
                         // V2.1.453".
-                        objSettings3.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
-                        String json3 = Newtonsoft.Json.JsonConvert.SerializeObject(objSettings3);
-                        HttpWebRequest httpWebRequest3 = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/classifyDevice") as HttpWebRequest;
-                        httpWebRequest3.ContentType = "application/json";
-                        httpWebRequest3.Headers.Add("apikey", appAPIKey);
-                        httpWebRequest3.Headers.Add(HttpRequestHeader.Authorization, "Basic " + appAuthKey);
-                        httpWebRequest3.Method = "POST";
+                        classifyDeviceData.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                        String json = Newtonsoft.Json.JsonConvert.SerializeObject(classifyDeviceData);
+                        HttpWebRequest httpWebRequest = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/classifyDevice") as HttpWebRequest;
+                        httpWebRequest.ContentType = "application/json";
+                        httpWebRequest.Headers.Add("apikey", appAPIKey);
+                        httpWebRequest.Headers.Add(HttpRequestHeader.Authorization, "Basic " + appAuthKey);
+                        httpWebRequest.Method = "POST";
                         // Disposing the writer closes the request stream, and that must happen
                         // before GetResponse is called.
-                        using (var streamWriter3 = new StreamWriter(httpWebRequest3.GetRequestStream()))
+                        using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                         {
-                            streamWriter3.Write(json3);
+                            streamWriter.Write(json);
                         }
                         // GetResponse throws on a non-success HTTP status. Such a reply never
                         // reaches the Success check; it goes to the outer catch.
-                        using (var httpResponse3 = (HttpWebResponse)httpWebRequest3.GetResponse())
-                        using (var streamReader5 = new StreamReader(httpResponse3.GetResponseStream()))
+                        using (var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                        using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                         {
                             // An empty response body deserialises to null, and the Success check
                             // then throws into the outer catch, which shows the generic error.
-                            var clasResult = JsonConvert.DeserializeObject<ResponseDTO>(streamReader5.ReadToEnd());
+                            var clasResult = JsonConvert.DeserializeObject<ResponseDTO>(streamReader.ReadToEnd());
                             if (clasResult.Success)
                             {
                                 this.Dispatcher.Invoke(() =>

@@ -260,7 +260,7 @@ namespace DeviceManager.WPF
                 // Device Manager V2.153".
                 acceptDeviceData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
 
-                string productJSON = JsonConvert.SerializeObject(acceptDeviceData);
+                string acceptDeviceJSON = JsonConvert.SerializeObject(acceptDeviceData);
 
                 ResponseDTO resultData = new ResponseDTO();
                 HttpWebRequest request = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/acceptDevice") as HttpWebRequest;
@@ -272,7 +272,7 @@ namespace DeviceManager.WPF
                 request.Method = "POST";
                 using (var streamWriter = new StreamWriter(request.GetRequestStream()))
                 {
-                    streamWriter.Write(productJSON);
+                    streamWriter.Write(acceptDeviceJSON);
                 }
                 // GetResponse throws WebException on a non-success HTTP status. That lands in the
                 // catch with the generic message, so the portal's Reason is shown only for a
@@ -401,7 +401,7 @@ namespace DeviceManager.WPF
                 activateDeviceData.MemberID = SessionMember.MemberID;
                 activateDeviceData.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
 
-                string productJSON = JsonConvert.SerializeObject(activateDeviceData);
+                string activateDeviceJSON = JsonConvert.SerializeObject(activateDeviceData);
 
                 ResponseDTO resultData = new ResponseDTO();
                 HttpWebRequest request = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/activateDevice") as HttpWebRequest;
@@ -411,7 +411,7 @@ namespace DeviceManager.WPF
                 request.Method = "POST";
                 using (var streamWriter = new StreamWriter(request.GetRequestStream()))
                 {
-                    streamWriter.Write(productJSON);
+                    streamWriter.Write(activateDeviceJSON);
                 }
                 using (var httpResponse = (HttpWebResponse)request.GetResponse())
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))

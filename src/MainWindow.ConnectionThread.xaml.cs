@@ -985,11 +985,11 @@ namespace DeviceManager.WPF
                 if (ProductInfo != null)
                 {
                     // Read the product info data table - serial, product version, hardware type, serial
-                    Product productTableData = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(connectionFactory));
+                    Product deviceProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(connectionFactory));
 
                     // A different product release stops the download. Every early return clears
                     // the pause flag so polling resumes.
-                    if (productTableData.ProductReleaseID != ProductInfo.ProductReleaseID)
+                    if (deviceProductInfo.ProductReleaseID != ProductInfo.ProductReleaseID)
                     {
                         MessageBox.Show(Application.Current.MainWindow, "The product release does not match. Data will not be downloaded to device!", "Product Release", MessageBoxButton.OK, MessageBoxImage.Error);
                         PauseDeviceConnectionThread = false;
@@ -997,7 +997,7 @@ namespace DeviceManager.WPF
                     }
 
                     // A different program number asks first. Only an explicit No cancels.
-                    if (productTableData.FirmwareProgramNo != ProductInfo.FirmwareProgramNo)
+                    if (deviceProductInfo.FirmwareProgramNo != ProductInfo.FirmwareProgramNo)
                     {
                         if (MessageBox.Show(Application.Current.MainWindow, "The program number differs. Please ensure all settings is correct when you save after the upload is complete. Are you sure you want to continue?", "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
                         {

@@ -626,16 +626,16 @@ namespace DeviceManager.WPF
                         // The firmware name is trimmed so padding does not show inside the
                         // brackets.
                         programNumberTextBox.Text = product.FirmwareProgramNo.ToString() + " (" + product.FirmwareName.Trim() + ")";
-                        TuningLibrary.BL.Entities.ComboBoxBindItem.ComboBoxBindItem SoftwareVersion = cmbFirmwareVersion.Find(delegate (TuningLibrary.BL.Entities.ComboBoxBindItem.ComboBoxBindItem f)
+                        TuningLibrary.BL.Entities.ComboBoxBindItem.ComboBoxBindItem FirmwareVersion = cmbFirmwareVersion.Find(delegate (TuningLibrary.BL.Entities.ComboBoxBindItem.ComboBoxBindItem f)
                         {
                             return f.ID == product.FirmwareVersion;
                         });
-                        if (SoftwareVersion != null)
+                        if (FirmwareVersion != null)
                         {
                             // Version text is SoftwareVersion.ProtocolVersion, plus the
                             // upper-cased version description when one matches. For example, 4, 2
                             // and "b" give "4.2.B".
-                            softwareVersionTextBox.Text = product.SoftwareVersion + "." + product.ProtocolVersion + "." + SoftwareVersion.Description.ToString().ToUpper();
+                            softwareVersionTextBox.Text = product.SoftwareVersion + "." + product.ProtocolVersion + "." + FirmwareVersion.Description.ToString().ToUpper();
                         }
                         else
                         {
@@ -915,7 +915,7 @@ namespace DeviceManager.WPF
             }
         }
 
-        public void ProcessStartupMapSelectionCallback(string filePath, string fileName)
+        public void ProcessStartupMapSelectionCallback(string fileUrl, string fileName)
         {
             try
             {
@@ -944,7 +944,7 @@ namespace DeviceManager.WPF
                 proxyWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(OpenStartupMapFile);
                 // DownloadFileAsync returns at once, and the loader stays up until
                 // OpenStartupMapFile hides it.
-                proxyWebClient.DownloadFileAsync(new Uri(filePath), AppDomain.CurrentDomain.BaseDirectory + "\\StartupMaps\\" + fileName);
+                proxyWebClient.DownloadFileAsync(new Uri(fileUrl), AppDomain.CurrentDomain.BaseDirectory + "\\StartupMaps\\" + fileName);
             }
             catch (Exception ex)
             {

@@ -280,9 +280,9 @@ namespace DeviceManager.WPF
                                 var result = streamReader.ReadToEnd();
                                 // Newtonsoft returns null for an empty body. The Success check
                                 // would then throw, and the catch block would handle it.
-                                ResponseDTO clasResult = JsonConvert.DeserializeObject<ResponseDTO>(result);
+                                ResponseDTO resultData = JsonConvert.DeserializeObject<ResponseDTO>(result);
 
-                                if (clasResult.Success)
+                                if (resultData.Success)
                                 {
                                     this.Dispatcher.Invoke(() =>
                                     {
@@ -305,7 +305,7 @@ namespace DeviceManager.WPF
                                 {
                                     this.Dispatcher.Invoke(() =>
                                     {
-                                        MessageBox.Show(Application.Current.MainWindow, clasResult.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                        MessageBox.Show(Application.Current.MainWindow, resultData.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
                                     });
                                 }
                             }
@@ -506,15 +506,15 @@ namespace DeviceManager.WPF
 
                     // The portal request runs on a worker, so the UI thread is free while it
                     // waits. The worker starts only after PrintDocument has returned.
-                    BackgroundWorker wkrRunReport = new BackgroundWorker();
-                    wkrRunReport.WorkerReportsProgress = true;
-                    wkrRunReport.DoWork += new DoWorkEventHandler(
+                    BackgroundWorker dispatchGroupWorker = new BackgroundWorker();
+                    dispatchGroupWorker.WorkerReportsProgress = true;
+                    dispatchGroupWorker.DoWork += new DoWorkEventHandler(
                     delegate (object obj, DoWorkEventArgs e)
                     {
                         SendManufacturerDispatchGroupTask();
                     });
-                    wkrRunReport.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
-                    wkrRunReport.RunWorkerAsync();
+                    dispatchGroupWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
+                    dispatchGroupWorker.RunWorkerAsync();
                 }
                 else
                 {
@@ -636,14 +636,14 @@ namespace DeviceManager.WPF
                     loadingPleaseWaitPanel.Visibility = Visibility.Visible;
                 });
 
-                BackgroundWorker wkrRunReport = new BackgroundWorker();
-                wkrRunReport.DoWork += new DoWorkEventHandler(
+                BackgroundWorker graphsSaveWorker = new BackgroundWorker();
+                graphsSaveWorker.DoWork += new DoWorkEventHandler(
                 delegate (object obj, DoWorkEventArgs e)
                 {
                     DeviceOnlyGraphsSaveOperation();
                 });
-                wkrRunReport.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
-                wkrRunReport.RunWorkerAsync();
+                graphsSaveWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
+                graphsSaveWorker.RunWorkerAsync();
             }
             catch (Exception ex)
             {

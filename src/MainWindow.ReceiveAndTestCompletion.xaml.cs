@@ -139,16 +139,16 @@ namespace DeviceManager.WPF
                     loadingPleaseWaitPanel.Visibility = Visibility.Visible;
                 });
 
-                BackgroundWorker saveUnitWorker = new BackgroundWorker { WorkerReportsProgress = true };
+                BackgroundWorker receiveDeviceWorker = new BackgroundWorker { WorkerReportsProgress = true };
 
-                saveUnitWorker.DoWork += (object obj, DoWorkEventArgs e) =>
+                receiveDeviceWorker.DoWork += (object obj, DoWorkEventArgs e) =>
                 {
                     PerformReceiveDeviceTask();
                 };
 
-                saveUnitWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.WorkerCompleted);
+                receiveDeviceWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.WorkerCompleted);
 
-                saveUnitWorker.RunWorkerAsync();
+                receiveDeviceWorker.RunWorkerAsync();
             }
             catch (Exception e)
             {
@@ -258,16 +258,16 @@ namespace DeviceManager.WPF
                     loadingPleaseWaitPanel.Visibility = Visibility.Visible;
                 });
 
-                BackgroundWorker saveUnitWorker = new BackgroundWorker { WorkerReportsProgress = true };
+                BackgroundWorker completeTalvaTraWorker = new BackgroundWorker { WorkerReportsProgress = true };
 
-                saveUnitWorker.DoWork += (object obj, DoWorkEventArgs e) =>
+                completeTalvaTraWorker.DoWork += (object obj, DoWorkEventArgs e) =>
                 {
                     PerformCompleteTalvaTraTask();
                 };
 
-                saveUnitWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.WorkerCompleted);
+                completeTalvaTraWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.WorkerCompleted);
 
-                saveUnitWorker.RunWorkerAsync();
+                completeTalvaTraWorker.RunWorkerAsync();
 
             }
             catch (Exception e)
@@ -363,16 +363,16 @@ namespace DeviceManager.WPF
                     loadingPleaseWaitPanel.Visibility = Visibility.Visible;
                 });
 
-                BackgroundWorker saveUnitWorker = new BackgroundWorker { WorkerReportsProgress = true };
+                BackgroundWorker completeDealerWorker = new BackgroundWorker { WorkerReportsProgress = true };
 
-                saveUnitWorker.DoWork += (object obj, DoWorkEventArgs e) =>
+                completeDealerWorker.DoWork += (object obj, DoWorkEventArgs e) =>
                 {
                     PerformCompleteDealerTask();
                 };
 
-                saveUnitWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.WorkerCompleted);
+                completeDealerWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.WorkerCompleted);
 
-                saveUnitWorker.RunWorkerAsync();
+                completeDealerWorker.RunWorkerAsync();
 
             }
             catch (Exception e)
@@ -388,27 +388,27 @@ namespace DeviceManager.WPF
         {
             try
             {
-                dynamic completeTalvaTraData = new ExpandoObject();
-                completeTalvaTraData.deviceID = ConnectedDeviceDetails.DeviceID;
-                completeTalvaTraData.memberID = SessionMember.MemberID;
-                completeTalvaTraData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo + DevelopmentNo;
-                var json = JsonConvert.SerializeObject(completeTalvaTraData);
+                dynamic completeDealerData = new ExpandoObject();
+                completeDealerData.deviceID = ConnectedDeviceDetails.DeviceID;
+                completeDealerData.memberID = SessionMember.MemberID;
+                completeDealerData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo + DevelopmentNo;
+                var json = JsonConvert.SerializeObject(completeDealerData);
 
-                var completeTalvaTraRequest = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/completeDealerTest") as HttpWebRequest;
+                var completeDealerRequest = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/completeDealerTest") as HttpWebRequest;
 
-                completeTalvaTraRequest.ContentType = "application/json";
-                completeTalvaTraRequest.Headers.Add("apikey", appAPIKey);
-                completeTalvaTraRequest.Headers.Add(HttpRequestHeader.Authorization, "Basic " + appAuthKey);
-                completeTalvaTraRequest.Method = "POST";
+                completeDealerRequest.ContentType = "application/json";
+                completeDealerRequest.Headers.Add("apikey", appAPIKey);
+                completeDealerRequest.Headers.Add(HttpRequestHeader.Authorization, "Basic " + appAuthKey);
+                completeDealerRequest.Method = "POST";
 
-                using (var streamWriter = new StreamWriter(completeTalvaTraRequest.GetRequestStream()))
+                using (var streamWriter = new StreamWriter(completeDealerRequest.GetRequestStream()))
                 {
                     streamWriter.Write(json);
                 }
 
                 ResponseDTO resultData;
 
-                using (HttpWebResponse response = (HttpWebResponse)completeTalvaTraRequest.GetResponse())
+                using (HttpWebResponse response = (HttpWebResponse)completeDealerRequest.GetResponse())
                 {
                     using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {

@@ -312,7 +312,7 @@ namespace DeviceManager.WPF
                 if (ApplicationBranding.AllowUpdates)
                 {
                     string rootDirURL = ApplicationBranding.PortalURL + "/Portal/brand/";
-                    string currentDirExists = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                    string currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
                     List<string> dirDirectories = SharedDeviceMethods.ListDirectoryFolders(rootDirURL, true);
                     if (dirDirectories != null && dirDirectories.Count > 0)
                     {
@@ -342,8 +342,8 @@ namespace DeviceManager.WPF
                                                 TuningLibrary.BL.SharedControls.Download.DownloadDialog downloadDialog = new TuningLibrary.BL.SharedControls.Download.DownloadDialog(URLToDownload, downloadMatch, null, downloadMatch, myBrush);
                                                 if (downloadDialog.ShowDialog() == true)
                                                 {
-                                                    currentDirExists = AppDomain.CurrentDomain.BaseDirectory.ToString();
-                                                    string currentExecutable = Directory.GetFiles(currentDirExists, "*.exe").ToList().LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
+                                                    currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                                                    string currentExecutable = Directory.GetFiles(currentDirectory, "*.exe").ToList().LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
                                                     string source = AppDomain.CurrentDomain.BaseDirectory + "\\" + AppDomain.CurrentDomain.FriendlyName + ".config";
                                                     string destination = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe.config";
                                                     if (File.Exists(destination))
