@@ -111,7 +111,7 @@ namespace DeviceManager.WPF
                         // ChangeSetNo and DevelopmentNo are joined with no separator. For example,
                         // version "2.1", change set 45 and development 3 give "… Device Manager
                         // V2.1.453".
-                        classifyDeviceData.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                        classifyDeviceData.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
                         String json = Newtonsoft.Json.JsonConvert.SerializeObject(classifyDeviceData);
                         HttpWebRequest httpWebRequest = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/classifyDevice") as HttpWebRequest;
                         httpWebRequest.ContentType = "application/json";

@@ -226,7 +226,7 @@ namespace DeviceManager.WPF
                 bw.DoWork += (object obj, DoWorkEventArgs e) =>
                 {
                     AcceptDeviceTask(boardSerialNo);
-                }; ;
+                };
                 bw.RunWorkerCompleted += WorkerCompleted;
 
                 // start the async operation
@@ -258,11 +258,11 @@ namespace DeviceManager.WPF
                 // ChangeSetNo and DevelopmentNo are joined with no separator. For example
                 // TunerName "X", ReleaseVersion "2", ChangeSetNo 15 and DevelopmentNo 3 give "X
                 // Device Manager V2.153".
-                acceptDeviceData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                acceptDeviceData.softwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                 string acceptDeviceJSON = JsonConvert.SerializeObject(acceptDeviceData);
 
-                ResponseDTO resultData = new ResponseDTO();
+                ResponseDTO resultData;
                 HttpWebRequest request = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/acceptDevice") as HttpWebRequest;
                 request.ContentType = "application/json";
                 request.Headers.Add("apikey", appAPIKey);
@@ -375,7 +375,7 @@ namespace DeviceManager.WPF
                 bw.DoWork += (object obj, DoWorkEventArgs evt) =>
                 {
                     PerformActivateDeviceTask();
-                }; ;
+                };
                 bw.RunWorkerCompleted += WorkerCompleted;
 
                 // start the async operation
@@ -399,11 +399,11 @@ namespace DeviceManager.WPF
 
                 activateDeviceData.deviceID = ConnectedDeviceDetails.DeviceID;
                 activateDeviceData.MemberID = SessionMember.MemberID;
-                activateDeviceData.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString();
+                activateDeviceData.SoftwareDetails = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo;
 
                 string activateDeviceJSON = JsonConvert.SerializeObject(activateDeviceData);
 
-                ResponseDTO resultData = new ResponseDTO();
+                ResponseDTO resultData;
                 HttpWebRequest request = WebRequest.Create(ApplicationBranding.PortalURL + "/softwarecontroller/activateDevice") as HttpWebRequest;
                 request.ContentType = "application/json";
                 request.Headers.Add("apikey", appAPIKey);

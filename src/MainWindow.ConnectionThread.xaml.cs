@@ -78,10 +78,10 @@ namespace DeviceManager.WPF
                                 BreakOutOfConnectionLoop = false;
                                 ResetRealtimeValues();
 
-                                Dispatcher.Invoke((Action)(() =>
+                                Dispatcher.Invoke(() =>
                                 {
                                     SetConnectionImage("disconnected");
-                                }));
+                                });
 
                                 // Reset the status bar content
                                 statusLabel.Dispatcher.BeginInvoke((Action)(() =>
@@ -176,7 +176,7 @@ namespace DeviceManager.WPF
                                     // Only names containing "COM", in any case, are tried. Any
                                     // other name leaves conFactory null and takes the not-found
                                     // branch below.
-                                    if (comportName.ToString().ToUpper().Contains("COM"))
+                                    if (comportName.ToUpper().Contains("COM"))
                                     {
                                         // try to connect to a serial port
                                         conFactory = new ConnectionFactory(comportName);
@@ -242,7 +242,7 @@ namespace DeviceManager.WPF
                                             // and protocol 12 give "3.12" and then 3.12. Any value
                                             // other than ReleaseVersion ends the search for this
                                             // device.
-                                            double newProductVersion = Convert.ToDouble(newProductInfo.SoftwareVersion + "." + newProductInfo.ProtocolVersion); ;
+                                            double newProductVersion = Convert.ToDouble(newProductInfo.SoftwareVersion + "." + newProductInfo.ProtocolVersion);
                                             if (newProductVersion != Convert.ToDouble(ReleaseVersion))
                                             {
                                                 if (!SharedDeviceMethods.OpenCorrectApplication(ApplicationBranding!.TunerName, newProductInfo.ProductReleaseID, newProductInfo.SoftwareVersion + "." + newProductInfo.ProtocolVersion, new SolidColorBrush(Color.FromRgb(0, 255, 0))))

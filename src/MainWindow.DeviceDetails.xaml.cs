@@ -635,7 +635,7 @@ namespace DeviceManager.WPF
                             // Version text is SoftwareVersion.ProtocolVersion, plus the
                             // upper-cased version description when one matches. For example, 4, 2
                             // and "b" give "4.2.B".
-                            softwareVersionTextBox.Text = product.SoftwareVersion + "." + product.ProtocolVersion + "." + FirmwareVersion.Description.ToString().ToUpper();
+                            softwareVersionTextBox.Text = product.SoftwareVersion + "." + product.ProtocolVersion + "." + FirmwareVersion.Description.ToUpper();
                         }
                         else
                         {
@@ -665,54 +665,54 @@ namespace DeviceManager.WPF
                     //Device Hardware Status
                     switch (product.DeviceHardwareStatus)
                     {
-                        case (short)0:
+                        case 0:
                             {
                                 deviceHardwareStatusTextBox.Text = "Manufacture Process";
                                 break;
                             }
 
-                        case (short)1:
+                        case 1:
                             {
                                 deviceHardwareStatusTextBox.Text = "Manufacture Process";
                                 break;
                             }
 
-                        case (short)2:
+                        case 2:
                             {
                                 deviceHardwareStatusTextBox.Text = "Manufacture Dispatch";
                                 break;
                             }
 
-                        case (short)3:
+                        case 3:
                             {
                                 deviceHardwareStatusTextBox.Text = "TalvaTra Received";
                                 break;
                             }
 
-                        case (short)4:
+                        case 4:
                             {
                                 deviceHardwareStatusTextBox.Text = "TalvaTra Dispatch";
                                 break;
                             }
 
-                        case (short)5:
+                        case 5:
                             {
                                 deviceHardwareStatusTextBox.Text = "Dealer Received";
                                 break;
                             }
 
-                        case (short)6:
+                        case 6:
                             {
                                 deviceHardwareStatusTextBox.Text = "Transit";
                                 break;
                             }
 
-                        case (short)7:
+                        case 7:
                             {
                                 deviceHardwareStatusTextBox.Text = "Active";
                                 break;
                             }
-                        case (short)8:
+                        case 8:
                             {
                                 deviceHardwareStatusTextBox.Text = "Not Activated";
                                 break;
@@ -731,7 +731,7 @@ namespace DeviceManager.WPF
                     }
 
                     //Software information
-                    if (Convert.ToInt32(TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 0)) == 0)
+                    if (TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 0) == 0)
                     {
                         // Bit 0 of DeviceFeatures drives the bootloader label, and bits 2, 3 and 4
                         // below drive the other three. Bit 1 is not shown.
@@ -743,7 +743,7 @@ namespace DeviceManager.WPF
                     }
                     bootloaderLabel.Visibility = Visibility.Visible;
 
-                    if (Convert.ToInt32(TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 2)) == 0)
+                    if (TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 2) == 0)
                     {
                         mustHaveInternetLabel.Content = "Must Have Internet - No";
                     }
@@ -753,7 +753,7 @@ namespace DeviceManager.WPF
                     }
                     mustHaveInternetLabel.Visibility = Visibility.Visible;
 
-                    if (Convert.ToInt32(TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 3)) == 0)
+                    if (TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 3) == 0)
                     {
                         androidEnabledLabel.Content = "Android - No";
                     }
@@ -763,7 +763,7 @@ namespace DeviceManager.WPF
                     }
                     androidEnabledLabel.Visibility = Visibility.Visible;
 
-                    if (Convert.ToInt32(TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 4)) == 0)
+                    if (TuningLibrary.BL.Methods.SharedDeviceMethods.GetBit(product.DeviceFeatures, 4) == 0)
                     {
                         racePackLabel.Content = "Race Pack - No";
                     }

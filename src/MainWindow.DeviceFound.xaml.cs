@@ -257,7 +257,7 @@ namespace DeviceManager.WPF
 
                                 // Index 9 lies inside both table sizes (15 and 17). The null check
                                 // must stay ahead of the index.
-                                if (data != null && data[9] == (byte)0xFA)
+                                if (data != null && data[9] == 0xFA)
                                 {
                                     // The first argument reflects whether index 9 of the table
                                     // held 0xFA.
@@ -277,7 +277,7 @@ namespace DeviceManager.WPF
                             // A 0xFA at index 9 is the only case where the serial number and
                             // software version are compared. Any other value, or a null table,
                             // always reloads with newProductInfo.
-                            if (data[9] == (byte)0xFA)
+                            if (data[9] == 0xFA)
                             {
                                 if (deviceControllerPanel.IsVisible)
                                 {

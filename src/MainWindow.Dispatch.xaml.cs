@@ -375,7 +375,7 @@ namespace DeviceManager.WPF
                         // such as a network error or bad JSON, clears SessionManGroupData and
                         // shows "Not detected".
                         var json = webClient.DownloadString(new Uri(ApplicationBranding.PortalURL + "/softwarecontroller/listManufacturerDispatchGroupDetails/" + this.SessionMember.MemberID.ToString()));
-                        if (json != null && json.ToString().Trim() != "")
+                        if (json != null && json.Trim() != "")
                         {
                             this.SessionManGroupData = JsonConvert.DeserializeObject<Entities.ManufacturerDispatchGroup.ManufacturerDispatchGroupDeviceManagerDTO>(json);
                             // With a null serial list, the label shows "Not detected" but the

@@ -376,7 +376,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                MessageBox.Show(Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
         }
@@ -536,7 +536,7 @@ namespace DeviceManager.WPF
                     // Only the first entry of a comma-separated stored address is offered.
                     if (rememberEmailAddress.Contains(","))
                     {
-                        rememberEmailAddress = rememberEmailAddress.Split(',')[0].ToString().Trim();
+                        rememberEmailAddress = rememberEmailAddress.Split(',')[0].Trim();
                     }
                     loginWindow = new Controls.Login.Login(SetSessionLoginDetails, CloseLoginWindowCallback, rememberEmailAddress, ApplicationBranding.PortalURL, GetLanguageDictionary(ApplicationDataViewModel.Language), ApplicationBranding.CustomerCode);
                     loginWindow.Owner = this;
@@ -710,7 +710,7 @@ namespace DeviceManager.WPF
                                                             codeSpaceErasedLabel.Content = "Please load the activator program (252) to accept device";
                                                         }
                                                     }
-                                                    else if (((ProductInfo.ProductReleaseID == (int)ReleaseType.CoreTUNe2USB && ProductInfo.FirmwareProgramNo == (int)FirmwareType.TUNeLoader) || ProductInfo.CalculatedBoardSerialNo != "00 00 00 00") && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 0)
+                                                    else if (((ProductInfo.ProductReleaseID == (int)ReleaseType.CoreTUNe2USB && ProductInfo.FirmwareProgramNo == (int)FirmwareType.TUNeLoader) || ProductInfo.CalculatedBoardSerialNo != "00 00 00 00") && SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0) == 0)
                                                     {
                                                         // A clear bit 0 in DeviceFeatures is reported as a
                                                         // missing bootloader. The upload rules below also
@@ -767,7 +767,7 @@ namespace DeviceManager.WPF
                             {
                                 if (ConnectedDeviceDetails != null && ConnectedDeviceDetails.DeviceStatusTypeID >= (int)DeviceStatusType.Configured
                                     && ConnectedDeviceDetails.Classified && ConnectedDeviceDetails.FirmwareTypeLocked > 0 && ConnectedDeviceDetails.FirmwareNumberLocked > 0 && !ConnectedDeviceDetails.BlockFirmwareLoad
-                                    && ProductInfo != null && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 1)
+                                    && ProductInfo != null && SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0) == 1)
                                 {
                                     uploadFirmwareButton.Visibility = Visibility.Visible;
                                 }
@@ -777,12 +777,12 @@ namespace DeviceManager.WPF
                                 if (ConnectedDeviceDetails.DeviceStatusTypeID >= (int)DeviceStatusType.Configured
                                     && ConnectedDeviceDetails.Classified && ConnectedDeviceDetails.FirmwareTypeLocked > 0 && ConnectedDeviceDetails.FirmwareNumberLocked > 0 && !ConnectedDeviceDetails.BlockFirmwareLoad)
                                 {
-                                    if (ProductInfo != null && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 1 && ProductInfo.FirmwareProgramNo != (int)FirmwareType.TUNeLoader)
+                                    if (ProductInfo != null && SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0) == 1 && ProductInfo.FirmwareProgramNo != (int)FirmwareType.TUNeLoader)
                                     {
                                         uploadFirmwareButton.Visibility = Visibility.Visible;
                                     }
                                 }
-                                else if (!ConnectedDeviceDetails.BlockFirmwareLoad && ProductInfo != null && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 1 && ProductInfo.FirmwareProgramNo != (int)FirmwareType.TUNeLoader)
+                                else if (!ConnectedDeviceDetails.BlockFirmwareLoad && ProductInfo != null && SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0) == 1 && ProductInfo.FirmwareProgramNo != (int)FirmwareType.TUNeLoader)
                                 {
                                     uploadFirmwareButton.Visibility = Visibility.Visible;
                                 }
@@ -851,7 +851,7 @@ namespace DeviceManager.WPF
                     loggedInUserCompanyLabel.Content = SessionMember.CompanyName;
                     logoutButton.Visibility = Visibility.Visible;
                     loginButton.Visibility = Visibility.Hidden;
-                    if (emailAddress != null && emailAddress.ToString().Trim() != "")
+                    if (emailAddress != null && emailAddress.Trim() != "")
                     {
                         ConfigurationMethods.SaveSettings("RememberEmailAddress", emailAddress);
                     }

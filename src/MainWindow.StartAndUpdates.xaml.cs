@@ -57,23 +57,23 @@ namespace DeviceManager.WPF
 
                     SetLanguageDictionary();
 
-                    waitAnimationColor.AnimationFill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).ToString().Split(',')[0]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).ToString().Split(',')[1]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).ToString().Split(',')[2])));
+                    waitAnimationColor.AnimationFill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).Split(',')[0]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).Split(',')[1]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).Split(',')[2])));
 
-                    ApplicationDataViewModel.BluetoothDevice = Convert.ToBoolean(ConfigurationMethods.RetrieveSettings("BluetoothDevice", System.TypeCode.String).ToString());
-                    ApplicationDataViewModel.BluetoothDeviceDelay = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("BluetoothDeviceDelay", System.TypeCode.String).ToString());
+                    ApplicationDataViewModel.BluetoothDevice = Convert.ToBoolean(ConfigurationMethods.RetrieveSettings("BluetoothDevice", System.TypeCode.String));
+                    ApplicationDataViewModel.BluetoothDeviceDelay = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("BluetoothDeviceDelay", System.TypeCode.String));
                 }
                 else
                 {
                     switch (propertyName)
                     {
                         case "LoadingIndicatorColor":
-                            waitAnimationColor.AnimationFill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).ToString().Split(',')[0]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).ToString().Split(',')[1]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).ToString().Split(',')[2])));
+                            waitAnimationColor.AnimationFill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).Split(',')[0]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).Split(',')[1]), Convert.ToByte(ConfigurationMethods.RetrieveSettings("LoadingIndicatorColor", System.TypeCode.String).Split(',')[2])));
                             break;
                         case "BluetoothDevice":
-                            ApplicationDataViewModel.BluetoothDevice = Convert.ToBoolean(ConfigurationMethods.RetrieveSettings("BluetoothDevice", System.TypeCode.String).ToString());
+                            ApplicationDataViewModel.BluetoothDevice = Convert.ToBoolean(ConfigurationMethods.RetrieveSettings("BluetoothDevice", System.TypeCode.String));
                             break;
                         case "BluetoothDeviceDelay":
-                            ApplicationDataViewModel.BluetoothDeviceDelay = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("BluetoothDeviceDelay", System.TypeCode.String).ToString());
+                            ApplicationDataViewModel.BluetoothDeviceDelay = Convert.ToInt32(ConfigurationMethods.RetrieveSettings("BluetoothDeviceDelay", System.TypeCode.String));
                             break;
                     }
                 }
@@ -178,11 +178,11 @@ namespace DeviceManager.WPF
                 DateTime myBuild = inf.LastWriteTime;
                 if (IsBeta)
                 {
-                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString() + " Beta " + ReleaseDate;
+                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo + " Beta " + ReleaseDate;
                 }
                 else
                 {
-                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo.ToString() + " " + ReleaseDate;
+                    this.Title = ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + ChangeSetNo.ToString() + DevelopmentNo + " " + ReleaseDate;
 
                 }
             }
@@ -312,7 +312,7 @@ namespace DeviceManager.WPF
                 if (ApplicationBranding.AllowUpdates)
                 {
                     string rootDirURL = ApplicationBranding.PortalURL + "/Portal/brand/";
-                    string currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                    string currentDirectory = AppDomain.CurrentDomain.BaseDirectory;
                     List<string> dirDirectories = SharedDeviceMethods.ListDirectoryFolders(rootDirURL, true);
                     if (dirDirectories != null && dirDirectories.Count > 0)
                     {
@@ -329,7 +329,7 @@ namespace DeviceManager.WPF
                                 if (downloadMatch != null && downloadMatch.Trim() != "")
                                 {
                                     string compareMatch = downloadMatch.Replace(".zip", "").Replace(ApplicationBranding.TunerName + " Device Manager V", "").Replace(ReleaseVersion, "").Replace(".", "");
-                                    if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > Convert.ToInt32(ChangeSetNo))
+                                    if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > ChangeSetNo)
                                     {
                                         Dispatcher.Invoke(new Action(() =>
                                         {
@@ -342,17 +342,17 @@ namespace DeviceManager.WPF
                                                 TuningLibrary.BL.SharedControls.Download.DownloadDialog downloadDialog = new TuningLibrary.BL.SharedControls.Download.DownloadDialog(URLToDownload, downloadMatch, null, downloadMatch, myBrush);
                                                 if (downloadDialog.ShowDialog() == true)
                                                 {
-                                                    currentDirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                                                    currentDirectory = AppDomain.CurrentDomain.BaseDirectory;
                                                     string currentExecutable = Directory.GetFiles(currentDirectory, "*.exe").ToList().LastOrDefault(s => s.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion));
                                                     string source = AppDomain.CurrentDomain.BaseDirectory + "\\" + AppDomain.CurrentDomain.FriendlyName + ".config";
-                                                    string destination = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe.config";
+                                                    string destination = AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe.config";
                                                     if (File.Exists(destination))
                                                     {
                                                         File.Delete(destination);
                                                     }
                                                     File.Copy(source, destination);
 
-                                                    System.Windows.MessageBox.Show(Application.Current.MainWindow, "Thank you for downloading the latest version. Your configuration has been saved to the latest version." + Environment.NewLine + Environment.NewLine + " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe)." + Environment.NewLine + Environment.NewLine + "Take Note: If you are using shortcuts, they will have to be recreated from the latest executable!" + Environment.NewLine + Environment.NewLine + "This version will now close.", "Completed", MessageBoxButton.OK, MessageBoxImage.Information);
+                                                    System.Windows.MessageBox.Show(Application.Current.MainWindow, "Thank you for downloading the latest version. Your configuration has been saved to the latest version." + Environment.NewLine + Environment.NewLine + " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe)." + Environment.NewLine + Environment.NewLine + "Take Note: If you are using shortcuts, they will have to be recreated from the latest executable!" + Environment.NewLine + Environment.NewLine + "This version will now close.", "Completed", MessageBoxButton.OK, MessageBoxImage.Information);
                                                     Environment.Exit(1);
                                                 }
                                             }
@@ -419,7 +419,7 @@ namespace DeviceManager.WPF
                 if (DeviceConnectionLive && deviceControllerPanel.Visibility == System.Windows.Visibility.Visible && realKey == System.Windows.Input.Key.F9 && Keyboard.Modifiers == ModifierKeys.Shift)
                 {
                     // the firmware file type comes from the product info, so nothing is done before it is read
-                    if (ProductInfo == null || (ConnectedDeviceDetails != null && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 0))
+                    if (ProductInfo == null || (ConnectedDeviceDetails != null && SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0) == 0))
                     {
                         return;
                     }
@@ -538,7 +538,7 @@ namespace DeviceManager.WPF
                 }
                 else
                 {
-                    if (DeviceConnectionLive && LastOpenedFirmware != null && LastOpenedFirmware.ToString().Trim() != "" && deviceControllerPanel.Visibility == System.Windows.Visibility.Visible && realKey == System.Windows.Input.Key.F9)
+                    if (DeviceConnectionLive && LastOpenedFirmware != null && LastOpenedFirmware.Trim() != "" && deviceControllerPanel.Visibility == System.Windows.Visibility.Visible && realKey == System.Windows.Input.Key.F9)
                     {
                         if (File.Exists(LastOpenedFirmware))
                         {

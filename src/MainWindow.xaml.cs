@@ -201,7 +201,7 @@ namespace DeviceManager.WPF
                 }
 
                 // we can only load firmware if we have a bootloader. this flag is checked against the connected device
-                if (ConnectedDeviceDetails != null && ProductInfo != null && Convert.ToInt32(SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0)) == 0)
+                if (ConnectedDeviceDetails != null && ProductInfo != null && SharedDeviceMethods.GetBit(ProductInfo.DeviceFeatures, 0) == 0)
                 {
                     System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "The bootloader is not present!", "Bootloader", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
@@ -449,7 +449,7 @@ namespace DeviceManager.WPF
 
                     // issue a command to the device to go into flash mode
                     byte[] reqData = new byte[1];
-                    reqData[0] = (byte)248;
+                    reqData[0] = 248;
                     var flashCommand = new Command(CommandType.FlashWrite, reqData);
 
                     Dispatcher.Invoke(() =>
@@ -459,7 +459,7 @@ namespace DeviceManager.WPF
 
                     var flashResp = connectionFactory.WriteToSerial(flashCommand, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
                     // confirm the flash response - this is just important to confirm that the device is ready to receive the firmware
-                    if (flashResp != null && flashResp.Length > 0 && flashResp[0] == (byte)248)
+                    if (flashResp != null && flashResp.Length > 0 && flashResp[0] == 248)
                     {
                         BreakOutOfConnectionLoop = true;
 
