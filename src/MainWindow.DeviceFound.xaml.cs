@@ -12,6 +12,7 @@ using Newtonsoft.Json;
 using System.Media;
 using System.Windows.Forms;
 using TuningLibrary.BL.Entities.ComboBoxBindItem;
+using TuningLibrary.BL.Enum.Shared;
 using Infragistics.Controls.Interactions;
 using System.Windows.Interop;
 
@@ -65,7 +66,7 @@ namespace DeviceManager.WPF
                     // warning and a full disconnect below.
                     if (this.ConnectedDeviceDetails != null)
                     {
-                        if (ProductInfo.FirmwareProgramNo == 251 /* Melbeno-Bike Program */ || ProductInfo.FirmwareProgramNo == 252) /* Activator */
+                        if (ProductInfo.FirmwareProgramNo == 251 /* Melbeno-Bike Program */ || ProductInfo.FirmwareProgramNo == (int)FirmwareType.Activator)
                         {
                             if (this.ConnectedDeviceDetails.DeviceStatusTypeID == 3 || this.ConnectedDeviceDetails.DeviceStatusTypeID == 2)
                             {
@@ -141,7 +142,7 @@ namespace DeviceManager.WPF
 
                             fileMenu.Visibility = System.Windows.Visibility.Visible;
                             break;
-                        case 252: // Activator
+                        case (int)FirmwareType.Activator:
                             testerTabPage.Visibility = System.Windows.Visibility.Visible;
 
                             // Once the program 252 map is loaded, all file controls are collapsed
@@ -233,7 +234,7 @@ namespace DeviceManager.WPF
                     if (this.ProductInfo != null)
                     {
                         // Release IDs 2 and 15 are the only ones that read the longer table.
-                        if (this.ProductInfo.ProductReleaseID == 2 || this.ProductInfo.ProductReleaseID == 15) // X3 Fast or Pro
+                        if (this.ProductInfo.ProductReleaseID == (int)EnumHardwareReleaseType.ProductReleaseId150v850e1 || this.ProductInfo.ProductReleaseID == (int)EnumHardwareReleaseType.ProductReleaseId200v850e1) // X3 Fast or Pro
                         {
                             dataSetSize = 17;
                         }

@@ -22,11 +22,13 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using TuningLibrary.BL;
+using TuningLibrary.BL.Classes;
 using TuningLibrary.BL.Entities.Branding;
 using TuningLibrary.BL.Entities.Command;
 using TuningLibrary.BL.Entities.Portal;
 using TuningLibrary.BL.Entities.Product;
 using TuningLibrary.BL.Entities.Security;
+using TuningLibrary.BL.Enum.Portal;
 using TuningLibrary.BL.Enum.Shared;
 using TuningLibrary.BL.Factories;
 using TuningLibrary.BL.Factories.ConnectionFactory;
@@ -71,142 +73,142 @@ namespace DeviceManager.WPF
                             SetupTableData[63] = 1;
                             SetupTableData[102] = 53;
                             break;
-                        case 1:
+                        case HardwareReleaseIDs.T1:
                             SetupTableData[13] = 33;
                             SetupTableData[63] = 56;
                             SetupTableData[102] = 11;
                             break;
-                        case 2:
+                        case HardwareReleaseIDs.V5:
                             SetupTableData[13] = 5;
                             SetupTableData[63] = 27;
                             SetupTableData[102] = 84;
                             break;
-                        case 3:
+                        case HardwareReleaseIDs.M500:
                             SetupTableData[13] = 12;
                             SetupTableData[63] = 19;
                             SetupTableData[102] = 90;
                             break;
-                        case 4:
+                        case HardwareReleaseIDs.P950:
                             SetupTableData[13] = 85;
                             SetupTableData[63] = 12;
                             SetupTableData[102] = 65;
                             break;
-                        case 5:
+                        case HardwareReleaseIDs.M600:
                             SetupTableData[13] = 15;
                             SetupTableData[63] = 1;
                             SetupTableData[102] = 48;
                             break;
-                        case 6:
+                        case HardwareReleaseIDs.MT300:
                             SetupTableData[13] = 36;
                             SetupTableData[63] = 77;
                             SetupTableData[102] = 3;
                             break;
-                        case 7:
+                        case HardwareReleaseIDs.MXsport:
                             SetupTableData[13] = 82;
                             SetupTableData[63] = 89;
                             SetupTableData[102] = 20;
                             break;
-                        case 8:
+                        case HardwareReleaseIDs.Santiago:
                             SetupTableData[13] = 44;
                             SetupTableData[63] = 30;
                             SetupTableData[102] = 9;
                             break;
-                        case 9:
+                        case HardwareReleaseIDs.Panther:
                             SetupTableData[13] = 9;
                             SetupTableData[63] = 2;
                             SetupTableData[102] = 57;
                             break;
-                        case 10:
+                        case HardwareReleaseIDs.OZ:
                             SetupTableData[13] = 75;
                             SetupTableData[63] = 61;
                             SetupTableData[102] = 16;
                             break;
-                        case 11:
+                        case HardwareReleaseIDs.OTA:
                             SetupTableData[13] = 22;
                             SetupTableData[63] = 1;
                             SetupTableData[102] = 99;
                             break;
-                        case 12:
+                        case HardwareReleaseIDs.NE5:
                             SetupTableData[13] = 54;
                             SetupTableData[63] = 30;
                             SetupTableData[102] = 28;
                             break;
-                        case 13:
+                        case HardwareReleaseIDs.EEF:
                             SetupTableData[13] = 82;
                             SetupTableData[63] = 3;
                             SetupTableData[102] = 97;
                             break;
-                        case 14:
+                        case HardwareReleaseIDs.EES:
                             SetupTableData[13] = 19;
                             SetupTableData[63] = 6;
                             SetupTableData[102] = 87;
                             break;
-                        case 15:
+                        case HardwareReleaseIDs.MD500:
                             SetupTableData[13] = 55;
                             SetupTableData[63] = 29;
                             SetupTableData[102] = 88;
                             break;
-                        case 16:
+                        case HardwareReleaseIDs.ET:
                             SetupTableData[13] = 59;
                             SetupTableData[63] = 201;
                             SetupTableData[102] = 187;
                             break;
-                        case 17:
+                        case HardwareReleaseIDs.ER:
                             SetupTableData[13] = 55;
                             SetupTableData[63] = 69;
                             SetupTableData[102] = 1;
                             break;
-                        case 18:
+                        case HardwareReleaseIDs.TC:
                             SetupTableData[13] = 15;
                             SetupTableData[63] = 98;
                             SetupTableData[102] = 199;
                             break;
-                        case 19:
+                        case HardwareReleaseIDs.NT9:
                             SetupTableData[13] = 16;
                             SetupTableData[63] = 8;
                             SetupTableData[102] = 162;
                             break;
-                        case 20:
+                        case HardwareReleaseIDs.NB9:
                             SetupTableData[13] = 69;
                             SetupTableData[63] = 12;
                             SetupTableData[102] = 4;
                             break;
-                        case 21:
+                        case HardwareReleaseIDs.EY:
                             SetupTableData[13] = 56;
                             SetupTableData[63] = 42;
                             SetupTableData[102] = 97;
                             break;
-                        case 22:
+                        case HardwareReleaseIDs.EG:
                             SetupTableData[13] = 3;
                             SetupTableData[63] = 9;
                             SetupTableData[102] = 55;
                             break;
-                        case 23:
+                        case HardwareReleaseIDs.OG:
                             SetupTableData[13] = 18;
                             SetupTableData[63] = 99;
                             SetupTableData[102] = 129;
                             break;
-                        case 24:
+                        case HardwareReleaseIDs.MG:
                             SetupTableData[13] = 11;
                             SetupTableData[63] = 148;
                             SetupTableData[102] = 99;
                             break;
-                        case 25:
+                        case HardwareReleaseIDs.EA:
                             SetupTableData[13] = 98;
                             SetupTableData[63] = 199;
                             SetupTableData[102] = 18;
                             break;
-                        case 26:
+                        case HardwareReleaseIDs.CA:
                             SetupTableData[13] = 87;
                             SetupTableData[63] = 49;
                             SetupTableData[102] = 201;
                             break;
-                        case 27:
+                        case HardwareReleaseIDs.SC:
                             SetupTableData[13] = 51;
                             SetupTableData[63] = 18;
                             SetupTableData[102] = 237;
                             break;
-                        case 28:
+                        case HardwareReleaseIDs.BC:
                             SetupTableData[13] = 50;
                             SetupTableData[63] = 17;
                             SetupTableData[102] = 99;
@@ -360,7 +362,7 @@ namespace DeviceManager.WPF
         {
             try
             {
-                if (this.SessionMember != null && this.SessionMember.MemberTypeID == 5)
+                if (this.SessionMember != null && this.SessionMember.MemberTypeID == (int)AccessLevelType.Manufacturer)
                 {
                     // Shows the group info row as soon as the member type check passes, before the
                     // download is known to succeed.
@@ -431,7 +433,7 @@ namespace DeviceManager.WPF
 
             if (this.SessionManGroupData != null && this.SessionManGroupData.DeviceSerialNumbers != null && this.SessionManGroupData.DeviceSerialNumbers.Count > 0)
             {
-                if (this.SessionMember != null && this.SessionMember.MemberTypeID == 5)
+                if (this.SessionMember != null && this.SessionMember.MemberTypeID == (int)AccessLevelType.Manufacturer)
                 {
                     string headerText = "Confrimation";
                     string confirmationText = "You are about to dispatch the current group devices to TalvaTra. Please ensure that all devices (Total devices: " + this.SessionManGroupData.DeviceSerialNumbers.Count + ") are present in the box and that the printed sheets corresponds with the devices in the box. Are you sure you want to continue?";

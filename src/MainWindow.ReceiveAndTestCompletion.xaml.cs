@@ -67,7 +67,7 @@ namespace DeviceManager.WPF
                     // The first byte is overwritten after the table is built. The success check
                     // below compares the device's first response byte with the command's first
                     // data byte.
-                    setupData[0] = 0xf6;
+                    setupData[0] = DeviceMethods.GraphsOnlyCommandByte;
 
                     var saveCommand = new Command(CommandType.FlashWrite, setupData);
                     var deviceResponse = connectionFactory.WriteToSerial(saveCommand, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);
