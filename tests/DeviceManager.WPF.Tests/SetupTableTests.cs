@@ -1,6 +1,9 @@
 using DeviceManager.WPF.Methods;
 using Xunit;
 
+// Mono's type loader can crash when test classes start on several threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DeviceManager.WPF.Tests
 {
     /// <summary>
