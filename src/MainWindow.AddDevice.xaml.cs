@@ -259,9 +259,7 @@ namespace DeviceManager.WPF
 
 				string input_json = JsonConvert.SerializeObject(deviceModel);
 
-				var url = $"{ApplicationBranding.PortalURL}/softwarecontroller/addDevice";
-
-				var httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
+				var httpWebRequest = WebRequest.Create($"{ApplicationBranding.PortalURL}/softwarecontroller/addDevice") as HttpWebRequest;
 
 				httpWebRequest.ContentType = "application/json";
 

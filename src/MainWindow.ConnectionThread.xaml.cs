@@ -202,9 +202,7 @@ namespace DeviceManager.WPF
                                     {
                                         // A null product info means nothing answered on this port.
                                         // That case disconnects and moves on to the next port.
-                                        byte[] productInfoTableData = SharedDeviceMethods.ReadProductInfoData(conFactory);
-
-                                        newProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArray(productInfoTableData);
+                                        newProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArray(SharedDeviceMethods.ReadProductInfoData(conFactory));
 
                                         this.Dispatcher.Invoke(() =>
                                         {

@@ -439,9 +439,7 @@ namespace DeviceManager.WPF
                     string confirmationText = "You are about to dispatch the current group devices to TalvaTra. Please ensure that all devices (Total devices: " + this.SessionManGroupData.DeviceSerialNumbers.Count + ") are present in the box and that the printed sheets corresponds with the devices in the box. Are you sure you want to continue?";
                     // The confirmation dialog receives the dispatch method as its action.
                     // ShowDialog keeps the dialog modal to this window.
-                    Action dispatchAction = SendManufacturerDispatchGroup;
-
-                    Confirmation confirmation = new Confirmation(headerText, confirmationText, dispatchAction);
+                    Confirmation confirmation = new Confirmation(headerText, confirmationText, SendManufacturerDispatchGroup);
                     confirmation.Owner = this;
                     confirmation.ShowDialog();
                 }
