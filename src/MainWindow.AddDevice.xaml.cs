@@ -277,9 +277,9 @@ namespace DeviceManager.WPF
 				{
 					using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
 					{
-						var addDeviceResponse = JsonConvert.DeserializeObject<ResponseDTO>(streamReader.ReadToEnd());
+						var resultData = JsonConvert.DeserializeObject<ResponseDTO>(streamReader.ReadToEnd());
 
-						if (addDeviceResponse.Success)
+						if (resultData.Success)
 						{
 							// After the portal accepts the device, product info is read back from
 							// the device before the portal details are fetched.
@@ -306,7 +306,7 @@ namespace DeviceManager.WPF
 						{
 							this.Dispatcher.Invoke(() =>
 							{
-								MessageBox.Show(Application.Current.MainWindow, addDeviceResponse.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+								MessageBox.Show(Application.Current.MainWindow, resultData.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 							});
 						}
 					}
