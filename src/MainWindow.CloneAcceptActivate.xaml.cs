@@ -296,8 +296,8 @@ namespace DeviceManager.WPF
 
                             PauseDeviceConnectionThread = true;
                             // This runs inside Dispatcher.Invoke, so the 400 ms sleep blocks the
-                            // UI thread. The pause flag is set before the classification write,
-                            // and the early returns below do not clear it here.
+                            // UI thread. The pause flag is set before the classification write
+                            // and is lowered when the task ends, after its catch.
                             Thread.Sleep(400);
 
                             loadingPleaseWaitPanelText.Text = "Writing board values to device...";
@@ -351,6 +351,7 @@ namespace DeviceManager.WPF
                 }));
                 TuningFactory.LogError(ex.ToString());
             }
+            PauseDeviceConnectionThread = false;
         }
         #endregion
 
